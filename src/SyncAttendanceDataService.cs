@@ -1542,11 +1542,11 @@ namespace SyncAttendanceDataService
                 OleDbParameter Param_DateOfBirth = new OleDbParameter("@DateOfBirth ", DBNull.Value);
                 OleDbParameter Param_DateOfBirth_Record = new OleDbParameter("@DateOfBirth_Record ", DBNull.Value);
                 OleDbParameter Param_Blood_Group = new OleDbParameter("@Blood_Group ", DBNull.Value);
-                OleDbParameter Param_Email_Id = new OleDbParameter("@Email_Id ", DBNull.Value);
+                OleDbParameter Param_Email_Id = new OleDbParameter("@Email_Id ", Email_Id);
                 OleDbParameter Param_Contact_Address = new OleDbParameter("@Contact_Address ", DBNull.Value);
                 OleDbParameter Param_Permanent_Address = new OleDbParameter("@Permanent_Address ", DBNull.Value);
-                OleDbParameter Param_Phone_Number = new OleDbParameter("@Phone_Number ", DBNull.Value);
-                OleDbParameter Param_Mobile_Number = new OleDbParameter("@Mobile_Number ", DBNull.Value);
+                OleDbParameter Param_Phone_Number = new OleDbParameter("@Phone_Number ", Phone_Number);
+                OleDbParameter Param_Mobile_Number = new OleDbParameter("@Mobile_Number ", Mobile_Number);
                 OleDbParameter Param_Gender = new OleDbParameter("@Gender ", DBNull.Value);
                 OleDbParameter Param_Marital_Status = new OleDbParameter("@Marital_Status ", DBNull.Value);
                 OleDbParameter Param_Nationality = new OleDbParameter("@Nationality ", DBNull.Value);
