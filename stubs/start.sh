@@ -13,7 +13,7 @@ wait_for() {
   echo "port $1 did not answer" >&2; return 1
 }
 
-answers 3306 || service mariadb start >/dev/null
+answers 3306 || service mariadb start >/dev/null || { nohup mysqld_safe >/dev/null 2>&1 & }
 wait_for 3306
 mariadb < "$here/attendance.sql"
 

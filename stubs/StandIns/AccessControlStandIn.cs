@@ -23,7 +23,17 @@ sealed class AccessControlStandIn(int port, string login, string password, strin
             while (true)
             {
                 var context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try
+                    {
+                        Handle(context);
+                    }
+                    catch (HttpListenerException ex)
+                    {
+                        Console.WriteLine(port + " " + ex.Message);
+                    }
+                });
             }
         }) { IsBackground = true }.Start();
     }
@@ -41,7 +51,7 @@ sealed class AccessControlStandIn(int port, string login, string password, strin
             {
                 (status, answer) = Answer(request.HttpMethod, path, body, request.Headers["bs-session-id"], context.Response);
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException || ex is InvalidOperationException)
             {
                 (status, answer) = (400, Message("The body is not the JSON expected"));
             }
@@ -88,7 +98,9 @@ sealed class AccessControlStandIn(int port, string login, string password, strin
         {
             var stored = Find(path.Substring("users/".Length));
             if (stored == null) return (404, Message("No such user"));
-            foreach (var (name, value) in JsonNode.Parse(body)!["User"]!.AsObject())
+            var fields = JsonNode.Parse(body)?["User"]?.AsObject();
+            if (fields == null) return (400, Message("User is missing"));
+            foreach (var (name, value) in fields)
                 stored[name] = value?.DeepClone();
             return (200, Message("Updated"));
         }

@@ -52,8 +52,9 @@ sealed class SqlServerStandIn(int port, string mariaDbHost, int mariaDbPort)
                         return;
                 }
             }
-            catch (IOException)
+            catch (Exception ex)
             {
+                if (ex is not IOException) Console.WriteLine(port + " connection closed: " + ex.Message);
             }
             finally
             {
