@@ -138,7 +138,7 @@ namespace SyncAttendanceDataService
             }
             catch (Exception ex)
             {
-                EventFile.WriteErrorToEventLog("TCV2.9SyncAttendanceService", "GetFolderPath catch Method Entered;/r/n Error: " + (object)ex);
+                EventFile.WriteErrorToEventLog("TCV2.9SyncAttendanceService", "GetFolderPath catch Method Entered;\r\n Error: " + (object)ex);
                 this.InsertErrorsIntoDatabase("GetFolderPath", " Error : " + ex.Message);
             }
             return dataSet;
@@ -588,6 +588,7 @@ namespace SyncAttendanceDataService
           string Fromdate,
           string Todate)
         {
+            StreamWriter streamWriter = null;
             try
             {
                 // Day, month and four-digit year are joined by hyphens, so each report name maps
@@ -607,30 +608,28 @@ namespace SyncAttendanceDataService
                 // catch below logs it.
                 string strFromDate = Fromdate.Substring(1, 10);
                 string strToDate = Todate.Substring(1, 10);
-                // str2 is a relative name, so this checks the process's current directory as it is
-                // at this moment, which need not be MonthlyPayrollFilePath.
-                if (!File.Exists(str2))
+                // The check looks in MonthlyPayrollFilePath, where the file is written below.
+                if (!File.Exists(Path.Combine(MonthlyPayrollFilePath, str2)))
                 {
                     // This changes the current directory for the whole process, not just for this
                     // call. The relative file name opened next resolves against it.
                     Directory.SetCurrentDirectory(MonthlyPayrollFilePath);
                     // Path.Combine with a single element returns it unchanged. AppendText creates
                     // the file, or appends to the end of it if it already exists.
-                    StreamWriter streamWriter = File.AppendText(Path.Combine(new string[1]
+                    streamWriter = File.AppendText(Path.Combine(new string[1]
                     {
             strFileName + "_" + str1 + ".xls"
                     }));
                     // If any leave type row exists, the first five rows become the last five
-                    // headings. With one to four rows, the later indexes throw after the file is
-                    // already opened, and the catch below logs it. With zero rows, those five
-                    // headings stay empty. If the set has no tables, Tables[0] throws as well.
+                    // headings; a heading without its row stays empty, as all five do with zero
+                    // rows. If the set has no tables, Tables[0] throws, and the catch below logs it.
                     if (leaveTypes.Tables[0].Rows.Count > 0)
                     {
                         str3 = Convert.ToString(leaveTypes.Tables[0].Rows[0]["leavetype"]);
-                        str4 = Convert.ToString(leaveTypes.Tables[0].Rows[1]["leavetype"]);
-                        str5 = Convert.ToString(leaveTypes.Tables[0].Rows[2]["leavetype"]);
-                        str6 = Convert.ToString(leaveTypes.Tables[0].Rows[3]["leavetype"]);
-                        str7 = Convert.ToString(leaveTypes.Tables[0].Rows[4]["leavetype"]);
+                        str4 = leaveTypes.Tables[0].Rows.Count > 1 ? Convert.ToString(leaveTypes.Tables[0].Rows[1]["leavetype"]) : string.Empty;
+                        str5 = leaveTypes.Tables[0].Rows.Count > 2 ? Convert.ToString(leaveTypes.Tables[0].Rows[2]["leavetype"]) : string.Empty;
+                        str6 = leaveTypes.Tables[0].Rows.Count > 3 ? Convert.ToString(leaveTypes.Tables[0].Rows[3]["leavetype"]) : string.Empty;
+                        str7 = leaveTypes.Tables[0].Rows.Count > 4 ? Convert.ToString(leaveTypes.Tables[0].Rows[4]["leavetype"]) : string.Empty;
                     }
                     streamWriter.Write("");
                     // The ".xls" file is HTML using the Office namespace and mso styles, which
@@ -766,10 +765,10 @@ namespace SyncAttendanceDataService
                         streamWriter.Write("</td>");
                         streamWriter.Write("</tr>");
                         int num = 1;
-                        // This loop reads from the same reader the caller is looping over. Every
-                        // row consumed here is gone when control returns, so the caller's next
-                        // Read finds none left.
-                        while (dt.Read())
+                        // This loop starts with the row the caller has just read, then reads on
+                        // from the same reader the caller is looping over. Every row consumed here
+                        // is gone when control returns, so the caller's next Read finds none left.
+                        do
                         {
                             streamWriter.Write("<tr height='25' style='height:19.50pt;'>");
                             streamWriter.Write("<td style='text-align:left;vertical-align:middle;'>");
@@ -792,6 +791,7 @@ namespace SyncAttendanceDataService
                             ++num;
                             streamWriter.Write("</tr>");
                         }
+                        while (dt.Read());
                         streamWriter.Write("</body></html>");
                     }
                     else if (strFileName == "Monthly Attendance")
@@ -844,7 +844,7 @@ namespace SyncAttendanceDataService
                         streamWriter.Write("</td>");
                         streamWriter.Write("</tr>");
                         int num = 1;
-                        while (dt.Read())
+                        do
                         {
                             streamWriter.Write("<tr height='25' style='height:19.50pt;'>");
                             streamWriter.Write("<td style='text-align:left;vertical-align:middle;'>");
@@ -862,6 +862,7 @@ namespace SyncAttendanceDataService
                             ++num;
                             streamWriter.Write("</tr>");
                         }
+                        while (dt.Read());
                         streamWriter.Write("</body></html>");
                     }
                     // The writer is closed before the report is recorded, so the file is complete
@@ -874,6 +875,9 @@ namespace SyncAttendanceDataService
             }
             catch (Exception ex)
             {
+                // A writer left open by the failure is closed, so the file is not kept locked.
+                if (streamWriter != null)
+                    streamWriter.Close();
                 this.InsertErrorsIntoDatabase(nameof(CreateXLSFile), ex.ToString());
             }
         }

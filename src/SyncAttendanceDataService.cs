@@ -33,6 +33,7 @@ namespace SyncAttendanceDataService
         DateTime fileModifiedTime;
 
         string MonthlyPayrollFilePath = string.Empty;
+        private bool isStopping = false;
         public SyncAttendanceDataService()
         {
             InitializeComponent();
@@ -63,11 +64,13 @@ namespace SyncAttendanceDataService
 
         protected override void OnStart(string[] args)
         {
+            isStopping = false;
             timer.Start();
         }
 
         protected override void OnStop()
         {
+            isStopping = true;
             timer.Stop();
         }
         private void timer_Elapsed(object source, System.Timers.ElapsedEventArgs e)
@@ -115,8 +118,9 @@ namespace SyncAttendanceDataService
 
             }
             // The restart comes after the catch, so a run that throws still schedules the next
-            // one.
-            timer.Start();
+            // one, unless the service was stopped during the run.
+            if (!isStopping)
+                timer.Start();
         }
 
         /// <summary>
@@ -253,7 +257,12 @@ namespace SyncAttendanceDataService
                                     // its first file is not a CSV. filePathName still holds the
                                     // configured folder here, so the log goes to
                                     // <folder>\Completed\ServiceLog_ddMMyyyy.txt, for example
-                                    // ServiceLog_05032024.txt.
+                                    // ServiceLog_05032024.txt. Completed is created here when
+                                    // the folder exists.
+                                    if (System.IO.Directory.Exists(filePathName))
+                                    {
+                                        System.IO.Directory.CreateDirectory(filePathName + "\\Completed");
+                                    }
                                     string LogPath = filePathName + "\\Completed\\ServiceLog_" + DateTime.Now.ToString("ddMMyyyy") + ".txt";
                                     WriteTextToFile(LogPath, "Data reading has been completed by service on: " + DateTime.Now.ToString());
                                     WriteTextToFile(LogPath, "CSV file not found in the specified folder");
@@ -356,6 +365,7 @@ namespace SyncAttendanceDataService
             catch (Exception ex)
             {
 
+                blValidate = false;
                 Evnt.InsertErrorsIntoDatabase(FileDateType, "7: " + Convert.ToString(ex));
             }
             return blValidate;
@@ -597,7 +607,7 @@ namespace SyncAttendanceDataService
                             string[] strFileNameArray = StrFileName.Split('.');
                             if (strFileNameArray.Length > 0)
                             {
-                                StrFileImage = strFileNameArray[0] + "_" + rnd.Next(1000) + "." + strFileNameArray[1];
+                                StrFileImage = Path.GetFileNameWithoutExtension(StrFileName) + "_" + rnd.Next(1000) + Path.GetExtension(StrFileName);
                             }
                             File.Move(filePathName, StrDirectoryName + "\\Completed\\" + StrFileImage);
                         }
@@ -966,15 +976,19 @@ namespace SyncAttendanceDataService
                     {
                         if (Convert.ToString(dtEmployee.Rows[i]["EmployeeCode"]) != "")
                         {
-                            ActiveorInActiveUsers(URL, SessionID, Convert.ToString(dtEmployee.Rows[i]["EmployeeCode"]), IsBlocking);
+                            // A row whose PUT the server refused is left out of the saved batch.
+                            if (ActiveorInActiveUsers(URL, SessionID, Convert.ToString(dtEmployee.Rows[i]["EmployeeCode"]), IsBlocking) != "Success")
+                            {
+                                dtEmployee.Rows[i].Delete();
+                            }
                         }
                     }
                     // Logout happens once, after all the PUTs for the batch, so the whole batch
                     // shares one session.
                     LogOut(SessionID, URL);
 
-                    // The batch is saved to the database even when single PUTs failed, because
-                    // those failures are caught per user in ActiveorInActiveUsers.
+                    // The batch is saved without the rows deleted above; deleted rows are not
+                    // written to its XML.
                     if (dtEmployee.Rows.Count > 0)
                     {
                         DataSet Dset = new DataSet();
@@ -1008,7 +1022,7 @@ namespace SyncAttendanceDataService
                 // quote, such as a"b, is sent as "a\"b" and the body stays valid JSON.
                 sPostData = "{ \"User\": { \"login_id\": " + JsonConvert.ToString(Username) + ", \"password\": " + JsonConvert.ToString(Password) + " }}";
                 data = sPostData;
-                ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
                 // These ServicePointManager settings apply to the whole process, not just this
                 // request. On .NET Framework 4.5.2, TLS 1.2 is only offered when it is listed
@@ -1094,7 +1108,7 @@ namespace SyncAttendanceDataService
                 }
                 string data = sPostData;
                 string sURL;
-                ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -1117,7 +1131,7 @@ namespace SyncAttendanceDataService
                         dataStream.Write(dataBytes, 0, dataBytes.Length);
                         dataStream.Close();
                         // Each user's PUT has its own try, so one rejected ID does not stop the
-                        // others. "Success" is returned whatever the individual responses were.
+                        // others. "error" is returned when any of them was rejected.
                         try
                         {
 
@@ -1136,11 +1150,11 @@ namespace SyncAttendanceDataService
                         }
                         catch (Exception ex)
                         {
-							
+                            result = "error";
                         }
                         webReq.Abort();
                     }
-                    return "Success";
+                    return result == "" ? "Success" : result;
                 }
                 else
                 {
@@ -1166,7 +1180,7 @@ namespace SyncAttendanceDataService
 
                 sPostData = "";
                 string data = sPostData;
-                ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -1355,13 +1369,15 @@ namespace SyncAttendanceDataService
                     Password = Convert.ToString(dtMainURL.Rows[0]["BiostarPassword"]);
 
                     SessionID = GetSessionID(UserName, Password, URL);
+                    if (SessionID == "error")
+                        return SessionID;
                     string sPostData = "";
                     string result = "";
                     string contentType = "application/json";
                     string method = "";
                     string data = "";
                     data = sPostData;
-                    ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
+                    ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
                     ServicePointManager.Expect100Continue = true;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -1488,10 +1504,15 @@ namespace SyncAttendanceDataService
                                     InsertMasterDataBiostarAPI(strUSER_NAME, strEmail, strPhone, strPhone, "All", strEmployeeId, sDateTime, strEmployeeId, strDesignation, strLevelName, strCompany, strdepartment);
 
                                     // Each secondary server gets the new user through its own
-                                    // login, made inside CreateUser.
+                                    // login, made inside CreateUser. A refusal is logged for the
+                                    // employee.
                                     foreach (DataRow dr in dtMainAPI.Rows)
                                     {
-                                        CreateUser(strUSER_NAME, strEmail, strPhone, strEmployeeId, sDateTime, strrelieveDate, Convert.ToString(dr["APIURL"]), Convert.ToString(dr["BiostarUsername"]), Convert.ToString(dr["BiostarPassword"]));
+                                        string strCreateUser = CreateUser(strUSER_NAME, strEmail, strPhone, strEmployeeId, sDateTime, strrelieveDate, Convert.ToString(dr["APIURL"]), Convert.ToString(dr["BiostarUsername"]), Convert.ToString(dr["BiostarPassword"]));
+                                        if (strCreateUser != "Success")
+                                        {
+                                            EmployeeErrorLogs(strEmployeeId, Convert.ToString(dr["APIURL"]) + " : " + strCreateUser);
+                                        }
                                     }
                                 }
                             }
@@ -1517,7 +1538,7 @@ namespace SyncAttendanceDataService
             }
             catch (Exception ex)
             {
-				
+                WriteErrorToEventLog("DataProcess", "function : GetEmployeeDetails() ; Error : " + ex.Message);
             }
             return "error";
         }
@@ -1781,13 +1802,13 @@ namespace SyncAttendanceDataService
                 sPostData = sPostData + ", \"user_id\": " + JsonConvert.ToString(UserID) + ", \"user_group_id\": { \"id\": \"1\" }, \"start_datetime\": " + JsonConvert.ToString(StartDate) + ", \"expiry_datetime\": " + JsonConvert.ToString(ExpiryDate) + " }}";
 
                 string data = sPostData;
-                ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                 // A separate session is opened for every user created, using this server's own
-                // credentials.
+                // credentials, and closed once the server has taken the user.
                 string SessionID = GetSessionID(UserName, Password, APIURL);
 
                 HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(APIURL + "users");
@@ -1807,12 +1828,13 @@ namespace SyncAttendanceDataService
                 using (WebResponse response = webReq.GetResponse())
                 {
                 }
+                LogOut(SessionID, APIURL);
             }
             catch (Exception ex)
             {
                 return ex.ToString();
             }
-            return "error";
+            return "Success";
         }
 
         protected override void Dispose(bool disposing)

@@ -1,3 +1,4 @@
+using System.Net;
 using Xunit;
 using Service = global::SyncAttendanceDataService.SyncAttendanceDataService;
 
@@ -36,6 +37,22 @@ namespace SyncAttendanceDataService.Tests
                 Assert.Equal("true", Disabled(ids[i]));
                 Assert.Equal(1, Saved(marks[i][0], ids[i]));
             }
+            Assert.Single(ServicePointManager.ServerCertificateValidationCallback.GetInvocationList());
+        }
+
+        [Fact]
+        public void A_user_the_server_refuses_is_left_out_of_the_saved_batch()
+        {
+            string known = NewId(), unknown = NewId();
+            AddUser(known, "false");
+            MarkForPolicy("7P", known);
+            MarkForPolicy("7P", unknown);
+
+            new Service().Blocking7dayPresent(false);
+
+            Assert.Equal("true", Disabled(known));
+            Assert.Equal(1, Saved("7P", known));
+            Assert.Equal(0, Saved("7P", unknown));
         }
 
         [Fact]

@@ -52,6 +52,21 @@ namespace SyncAttendanceDataService.Tests
         }
 
         [Fact]
+        public void A_user_the_secondary_server_refuses_is_logged_for_the_employee()
+        {
+            var position = Users(MainApi, MainPassword).Length;
+            var id = NewId();
+            SetImportLevel(NewId(), (position - 1).ToString());
+            AddMainUser(id, "Plant C", "Welding");
+            Api(SecondaryApi, SecondaryPassword, "POST", "users", new JObject { ["User"] = new JObject { ["user_id"] = id, ["name"] = "Taken" } });
+
+            new Service().GetEmployeeDetails();
+
+            Assert.Equal(1, Count("SELECT COUNT(*) FROM EmployeeErrorLog WHERE EmployeeCode = @p0 AND ErrorMessage LIKE @p1",
+                id, SecondaryApi + " : %(409)%"));
+        }
+
+        [Fact]
         public void Rows_up_to_LogID_are_passed_over_and_a_known_code_is_logged_not_inserted()
         {
             var position = Users(MainApi, MainPassword).Length;
