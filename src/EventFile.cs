@@ -33,7 +33,7 @@ namespace SyncAttendanceDataService
                     {
                         command.Connection = connection;
                         command.CommandType = CommandType.StoredProcedure;
-                        command.Parameters.AddWithValue("@Data", (object)data);
+                        command.Parameters.AddWithValue("@Data", data);
                         // A timeout of zero means no limit, so a long import holds this call until
                         // the procedure finishes.
                         command.CommandTimeout = 0;
@@ -68,13 +68,13 @@ namespace SyncAttendanceDataService
                     selectCommand.Connection = connection;
                     selectCommand.CommandType = CommandType.StoredProcedure;
                     // The row count is sent as a string, and the procedure converts it.
-                    selectCommand.Parameters.AddWithValue("@RowsCount", (object)Rowcount);
-                    selectCommand.Parameters.AddWithValue("@DataName", (object)DataName);
+                    selectCommand.Parameters.AddWithValue("@RowsCount", Rowcount);
+                    selectCommand.Parameters.AddWithValue("@DataName", DataName);
                     // The file's path and times are stored here, and CheckFileUpdatedorNot later
                     // compares against them.
-                    selectCommand.Parameters.AddWithValue("@filepath", (object)filepath);
-                    selectCommand.Parameters.AddWithValue("@modifiedDate", (object)modifiedTime);
-                    selectCommand.Parameters.AddWithValue("@CreationDate", (object)CreationTime);
+                    selectCommand.Parameters.AddWithValue("@filepath", filepath);
+                    selectCommand.Parameters.AddWithValue("@modifiedDate", modifiedTime);
+                    selectCommand.Parameters.AddWithValue("@CreationDate", CreationTime);
                     selectCommand.CommandTimeout = 0;
                     new SqlDataAdapter()
                     {
@@ -96,7 +96,7 @@ namespace SyncAttendanceDataService
                     {
                         command.Connection = connection;
                         command.CommandType = CommandType.StoredProcedure;
-                        command.Parameters.AddWithValue("@EmployeeNumber", (object)employeenumber);
+                        command.Parameters.AddWithValue("@EmployeeNumber", employeenumber);
                         command.CommandTimeout = 0;
                         connection.Open();
                         // If the first column of the first row is NULL, the result is an empty
@@ -138,7 +138,7 @@ namespace SyncAttendanceDataService
             }
             catch (Exception ex)
             {
-                EventFile.WriteErrorToEventLog("TCV2.9SyncAttendanceService", "GetFolderPath catch Method Entered;\r\n Error: " + (object)ex);
+                EventFile.WriteErrorToEventLog("TCV2.9SyncAttendanceService", "GetFolderPath catch Method Entered;\r\n Error: " + ex);
                 this.InsertErrorsIntoDatabase("GetFolderPath", " Error : " + ex.Message);
             }
             return dataSet;
@@ -154,8 +154,8 @@ namespace SyncAttendanceDataService
                     {
                         command.Connection = connection;
                         command.CommandType = CommandType.StoredProcedure;
-                        command.Parameters.AddWithValue("@EmployeeId", (object)data);
-                        command.Parameters.AddWithValue("@Erormsg", (object)ErrorMsg);
+                        command.Parameters.AddWithValue("@EmployeeId", data);
+                        command.Parameters.AddWithValue("@Erormsg", ErrorMsg);
                         command.CommandTimeout = 0;
                         connection.Open();
                         command.ExecuteNonQuery();
@@ -210,30 +210,30 @@ namespace SyncAttendanceDataService
                     {
                         command.Connection = connection;
                         command.CommandType = CommandType.StoredProcedure;
-                        command.Parameters.AddWithValue("@EmployeeNumber", (object)EmployeeNumber);
-                        command.Parameters.AddWithValue("@EmployeeName", (object)EmployeeName);
-                        command.Parameters.AddWithValue("@JOBID", (object)JOBID);
-                        command.Parameters.AddWithValue("@PositionID", (object)PositionID);
-                        command.Parameters.AddWithValue("@PositionName", (object)PositionName);
-                        command.Parameters.AddWithValue("@DepartmentID", (object)DepartmentID);
-                        command.Parameters.AddWithValue("@DepartmentName", (object)DepartmentName);
-                        command.Parameters.AddWithValue("@ManagerEmployeeNumber", (object)ManagerEmployeeNumber);
-                        command.Parameters.AddWithValue("@Managername", (object)Managername);
-                        command.Parameters.AddWithValue("@EmailID", (object)EmailID);
-                        command.Parameters.AddWithValue("@EmployeeStatus", (object)EmployeeStatus);
-                        command.Parameters.AddWithValue("@DateofJoin", (object)DateofJoin);
-                        command.Parameters.AddWithValue("@DateofBirth", (object)DateofBirth);
-                        command.Parameters.AddWithValue("@LastDate", (object)LastDate);
-                        command.Parameters.AddWithValue("@Phonenumber", (object)Phonenumber);
-                        command.Parameters.AddWithValue("@Gender", (object)Gender);
-                        command.Parameters.AddWithValue("@CompanyCode", (object)CompanyCode);
-                        command.Parameters.AddWithValue("@EmployeeSubarea", (object)EmployeeSubarea);
-                        command.Parameters.AddWithValue("@EmployeeGroup", (object)EmployeeGroup);
-                        command.Parameters.AddWithValue("@EmployeeSubGroup", (object)EmployeeSubGroup);
-                        command.Parameters.AddWithValue("@EligibleQuota", (object)EligibleQuota);
-                        command.Parameters.AddWithValue("@Balance", (object)Balance);
-                        command.Parameters.AddWithValue("@WorkScheduleRule", (object)WorkScheduleRule);
-                        command.Parameters.AddWithValue("@WorkScheduleRuleDescription", (object)WorkScheduleRuleDescription);
+                        command.Parameters.AddWithValue("@EmployeeNumber", EmployeeNumber);
+                        command.Parameters.AddWithValue("@EmployeeName", EmployeeName);
+                        command.Parameters.AddWithValue("@JOBID", JOBID);
+                        command.Parameters.AddWithValue("@PositionID", PositionID);
+                        command.Parameters.AddWithValue("@PositionName", PositionName);
+                        command.Parameters.AddWithValue("@DepartmentID", DepartmentID);
+                        command.Parameters.AddWithValue("@DepartmentName", DepartmentName);
+                        command.Parameters.AddWithValue("@ManagerEmployeeNumber", ManagerEmployeeNumber);
+                        command.Parameters.AddWithValue("@Managername", Managername);
+                        command.Parameters.AddWithValue("@EmailID", EmailID);
+                        command.Parameters.AddWithValue("@EmployeeStatus", EmployeeStatus);
+                        command.Parameters.AddWithValue("@DateofJoin", DateofJoin);
+                        command.Parameters.AddWithValue("@DateofBirth", DateofBirth);
+                        command.Parameters.AddWithValue("@LastDate", LastDate);
+                        command.Parameters.AddWithValue("@Phonenumber", Phonenumber);
+                        command.Parameters.AddWithValue("@Gender", Gender);
+                        command.Parameters.AddWithValue("@CompanyCode", CompanyCode);
+                        command.Parameters.AddWithValue("@EmployeeSubarea", EmployeeSubarea);
+                        command.Parameters.AddWithValue("@EmployeeGroup", EmployeeGroup);
+                        command.Parameters.AddWithValue("@EmployeeSubGroup", EmployeeSubGroup);
+                        command.Parameters.AddWithValue("@EligibleQuota", EligibleQuota);
+                        command.Parameters.AddWithValue("@Balance", Balance);
+                        command.Parameters.AddWithValue("@WorkScheduleRule", WorkScheduleRule);
+                        command.Parameters.AddWithValue("@WorkScheduleRuleDescription", WorkScheduleRuleDescription);
                         command.CommandTimeout = 0;
                         connection.Open();
                         command.ExecuteNonQuery();
@@ -261,9 +261,9 @@ namespace SyncAttendanceDataService
                     {
                         command.Connection = connection;
                         command.CommandType = CommandType.StoredProcedure;
-                        command.Parameters.AddWithValue("@EmployeeNumber", (object)employeenumber);
-                        command.Parameters.AddWithValue("@FromDate", (object)From);
-                        command.Parameters.AddWithValue("@ToDate", (object)To);
+                        command.Parameters.AddWithValue("@EmployeeNumber", employeenumber);
+                        command.Parameters.AddWithValue("@FromDate", From);
+                        command.Parameters.AddWithValue("@ToDate", To);
                         command.CommandTimeout = 0;
                         connection.Open();
                         // As with the employee check, an empty string covers a NULL result, no
@@ -298,10 +298,10 @@ namespace SyncAttendanceDataService
                     {
                         command.Connection = connection;
                         command.CommandType = CommandType.StoredProcedure;
-                        command.Parameters.AddWithValue("@EmployeeNumber", (object)employeenumber);
-                        command.Parameters.AddWithValue("@FromDate", (object)From);
-                        command.Parameters.AddWithValue("@ToDate", (object)To);
-                        command.Parameters.AddWithValue("@Status", (object)status);
+                        command.Parameters.AddWithValue("@EmployeeNumber", employeenumber);
+                        command.Parameters.AddWithValue("@FromDate", From);
+                        command.Parameters.AddWithValue("@ToDate", To);
+                        command.Parameters.AddWithValue("@Status", status);
                         command.CommandTimeout = 0;
                         connection.Open();
                         // As with the employee check, an empty string covers a NULL result, no
@@ -336,9 +336,9 @@ namespace SyncAttendanceDataService
                     {
                         command.Connection = connection;
                         command.CommandType = CommandType.StoredProcedure;
-                        command.Parameters.AddWithValue("@PathwithFileName", (object)PathwithFileName);
-                        command.Parameters.AddWithValue("@CreationDate", (object)creationtime);
-                        command.Parameters.AddWithValue("@modifiedDate", (object)modificationtime);
+                        command.Parameters.AddWithValue("@PathwithFileName", PathwithFileName);
+                        command.Parameters.AddWithValue("@CreationDate", creationtime);
+                        command.Parameters.AddWithValue("@modifiedDate", modificationtime);
                         command.CommandTimeout = 0;
                         connection.Open();
                         // An empty string covers a NULL result, no row, and any failure, so a
@@ -386,20 +386,20 @@ namespace SyncAttendanceDataService
                     {
                         CommandType = CommandType.StoredProcedure
                     };
-                    command.Parameters.AddWithValue("@fromDat", (object)dtFromDate);
-                    command.Parameters.AddWithValue("@ToDat", (object)dtToDate);
-                    command.Parameters.AddWithValue("@empId", (object)empId);
-                    command.Parameters.AddWithValue("@EmployeeName", (object)empName);
-                    command.Parameters.AddWithValue("@LevelID", (object)levId);
-                    command.Parameters.AddWithValue("@UserGroupName", (object)UserGroupName);
-                    command.Parameters.AddWithValue("@GradeLevel", (object)GradeLevel);
-                    command.Parameters.AddWithValue("@EmpSwipeCard", (object)strSwipeCard);
-                    command.Parameters.AddWithValue("@ParentId", (object)ParentId);
-                    command.Parameters.AddWithValue("@DesignationID", (object)DesignationId);
-                    command.Parameters.AddWithValue("@Gender", (object)Gender);
-                    command.Parameters.AddWithValue("@EmployeeCategory", (object)EmployeeCategory);
-                    command.Parameters.AddWithValue("@EmployeeType", (object)EmployeeType);
-                    command.Parameters.AddWithValue("@EmpAutoID", (object)EmpAutoID);
+                    command.Parameters.AddWithValue("@fromDat", dtFromDate);
+                    command.Parameters.AddWithValue("@ToDat", dtToDate);
+                    command.Parameters.AddWithValue("@empId", empId);
+                    command.Parameters.AddWithValue("@EmployeeName", empName);
+                    command.Parameters.AddWithValue("@LevelID", levId);
+                    command.Parameters.AddWithValue("@UserGroupName", UserGroupName);
+                    command.Parameters.AddWithValue("@GradeLevel", GradeLevel);
+                    command.Parameters.AddWithValue("@EmpSwipeCard", strSwipeCard);
+                    command.Parameters.AddWithValue("@ParentId", ParentId);
+                    command.Parameters.AddWithValue("@DesignationID", DesignationId);
+                    command.Parameters.AddWithValue("@Gender", Gender);
+                    command.Parameters.AddWithValue("@EmployeeCategory", EmployeeCategory);
+                    command.Parameters.AddWithValue("@EmployeeType", EmployeeType);
+                    command.Parameters.AddWithValue("@EmpAutoID", EmpAutoID);
                     // The reader is not closed explicitly. Disposing the connection at the end of
                     // the using block closes it.
                     SqlDataReader dataReader = command.ExecuteReader();
@@ -420,7 +420,7 @@ namespace SyncAttendanceDataService
             {
                 // The values are joined without separators, so they run together in the logged
                 // text.
-                this.InsertErrorsIntoDatabase("SelectDetailAttendendance", " Error : " + dtFromDate + dtToDate + levId + (object)ParentId + GradeLevel + "-" + ex.Message);
+                this.InsertErrorsIntoDatabase("SelectDetailAttendendance", " Error : " + dtFromDate + dtToDate + levId + ParentId + GradeLevel + "-" + ex.Message);
             }
         }
 
@@ -459,23 +459,23 @@ namespace SyncAttendanceDataService
                         CommandType = CommandType.StoredProcedure
                     };
                     // MinWorkHours is sent as a string, and the procedure converts it.
-                    command.Parameters.AddWithValue("@MinWorkHours", (object)MinWorkHours);
-                    command.Parameters.AddWithValue("@fromDat", (object)dtFromDate);
-                    command.Parameters.AddWithValue("@ToDat", (object)dtToDate);
-                    command.Parameters.AddWithValue("@EmployeeName", (object)empName);
-                    command.Parameters.AddWithValue("@LevelID", (object)levelId);
-                    command.Parameters.AddWithValue("@EmployeeId", (object)EmployeeId);
-                    command.Parameters.AddWithValue("@employeeCategory", (object)employeeCategory);
-                    command.Parameters.AddWithValue("@employeeType", (object)employeeType);
-                    command.Parameters.AddWithValue("@UserGroupName", (object)UserGroupName);
-                    command.Parameters.AddWithValue("@GradeLevel", (object)GradeLevel);
-                    command.Parameters.AddWithValue("@EmpSwipeCard", (object)strSwipeCard);
-                    command.Parameters.AddWithValue("@ParentId", (object)ParentId);
-                    command.Parameters.AddWithValue("@DesignationID", (object)DesignationId);
-                    command.Parameters.AddWithValue("@Gender", (object)Gender);
-                    command.Parameters.AddWithValue("@Shift", (object)shift);
-                    command.Parameters.AddWithValue("@DataLoading", (object)DataLoading);
-                    command.Parameters.AddWithValue("@EmpAutoId", (object)EmpAutoID);
+                    command.Parameters.AddWithValue("@MinWorkHours", MinWorkHours);
+                    command.Parameters.AddWithValue("@fromDat", dtFromDate);
+                    command.Parameters.AddWithValue("@ToDat", dtToDate);
+                    command.Parameters.AddWithValue("@EmployeeName", empName);
+                    command.Parameters.AddWithValue("@LevelID", levelId);
+                    command.Parameters.AddWithValue("@EmployeeId", EmployeeId);
+                    command.Parameters.AddWithValue("@employeeCategory", employeeCategory);
+                    command.Parameters.AddWithValue("@employeeType", employeeType);
+                    command.Parameters.AddWithValue("@UserGroupName", UserGroupName);
+                    command.Parameters.AddWithValue("@GradeLevel", GradeLevel);
+                    command.Parameters.AddWithValue("@EmpSwipeCard", strSwipeCard);
+                    command.Parameters.AddWithValue("@ParentId", ParentId);
+                    command.Parameters.AddWithValue("@DesignationID", DesignationId);
+                    command.Parameters.AddWithValue("@Gender", Gender);
+                    command.Parameters.AddWithValue("@Shift", shift);
+                    command.Parameters.AddWithValue("@DataLoading", DataLoading);
+                    command.Parameters.AddWithValue("@EmpAutoId", EmpAutoID);
                     SqlDataReader dataReader = command.ExecuteReader();
                     int RowId = 0;
                     if (dataReader.HasRows)
@@ -492,7 +492,7 @@ namespace SyncAttendanceDataService
             }
             catch (Exception ex)
             {
-                this.InsertErrorsIntoDatabase("SelectMonthlyAttendanceReport", " Error : " + dtFromDate + dtToDate + levelId + (object)ParentId + GradeLevel + "-" + ex.Message);
+                this.InsertErrorsIntoDatabase("SelectMonthlyAttendanceReport", " Error : " + dtFromDate + dtToDate + levelId + ParentId + GradeLevel + "-" + ex.Message);
             }
         }
 
@@ -563,9 +563,9 @@ namespace SyncAttendanceDataService
                     {
                         command.Connection = connection;
                         command.CommandType = CommandType.StoredProcedure;
-                        command.Parameters.AddWithValue("@PayrollDate", (object)PayrollDate);
-                        command.Parameters.AddWithValue("@PayrollReportName", (object)PayrollReportName);
-                        command.Parameters.AddWithValue("@PayrollReportPath", (object)PayrollReportPath);
+                        command.Parameters.AddWithValue("@PayrollDate", PayrollDate);
+                        command.Parameters.AddWithValue("@PayrollReportName", PayrollReportName);
+                        command.Parameters.AddWithValue("@PayrollReportPath", PayrollReportPath);
                         // No CommandTimeout is set, so the ADO.NET default of 30 seconds applies
                         // here, unlike the other commands in this class.
                         connection.Open();
@@ -594,7 +594,7 @@ namespace SyncAttendanceDataService
                 // Day, month and four-digit year are joined by hyphens, so each report name maps
                 // to one file per calendar day. For example, "Detailed Attendance_" plus that
                 // stamp plus ".xls".
-                string str1 = string.Format("{0:dd-MM-yyyy}", (object)DateTime.Now);
+                string str1 = string.Format("{0:dd-MM-yyyy}", DateTime.Now);
                 string str2 = strFileName + "_" + str1 + ".xls";
                 DataSet leaveTypes = this.GetLeaveTypes();
                 string str3 = string.Empty;
@@ -892,7 +892,7 @@ namespace SyncAttendanceDataService
             // symbols are present; otherwise the name is null and the line is 0.
             System.Diagnostics.StackFrame stackFrame = new System.Diagnostics.StackFrame(1, true);
             int fileLineNumber = stackFrame.GetFileLineNumber();
-            msg = stackFrame.GetFileName() + "\r\n" + ("Line: " + (object)fileLineNumber + "\r\n") + msg;
+            msg = stackFrame.GetFileName() + "\r\n" + "Line: " + fileLineNumber + "\r\n" + msg;
             // Creating an event source needs administrative rights. The source and the log share
             // one name.
             if (!System.Diagnostics.EventLog.SourceExists("TCV2.9SyncAttendanceService"))
