@@ -581,7 +581,7 @@ namespace SyncAttendanceDataService
         }
 
         public void CreateXLSFile(
-          SqlDataReader dt,
+          SqlDataReader dataReader,
           string strFileName,
           int Rowid,
           string MonthlyPayrollFilePath,
@@ -594,14 +594,14 @@ namespace SyncAttendanceDataService
                 // Day, month and four-digit year are joined by hyphens, so each report name maps
                 // to one file per calendar day. For example, "Detailed Attendance_" plus that
                 // stamp plus ".xls".
-                string str1 = string.Format("{0:dd-MM-yyyy}", DateTime.Now);
-                string str2 = strFileName + "_" + str1 + ".xls";
+                string dateStamp = string.Format("{0:dd-MM-yyyy}", DateTime.Now);
+                string reportFileName = strFileName + "_" + dateStamp + ".xls";
                 DataSet leaveTypes = this.GetLeaveTypes();
-                string str3 = string.Empty;
-                string str4 = string.Empty;
-                string str5 = string.Empty;
-                string str6 = string.Empty;
-                string str7 = string.Empty;
+                string leaveType1 = string.Empty;
+                string leaveType2 = string.Empty;
+                string leaveType3 = string.Empty;
+                string leaveType4 = string.Empty;
+                string leaveType5 = string.Empty;
                 // Characters 1 to 10 are taken and the first character is skipped, so the date is
                 // expected with one leading character, as in "'dd-MM-yyyy'" giving "dd-MM-yyyy". A
                 // value shorter than 11 characters throws here, before any file is opened, and the
@@ -609,27 +609,23 @@ namespace SyncAttendanceDataService
                 string strFromDate = Fromdate.Substring(1, 10);
                 string strToDate = Todate.Substring(1, 10);
                 // The check looks in MonthlyPayrollFilePath, where the file is written below.
-                if (!File.Exists(Path.Combine(MonthlyPayrollFilePath, str2)))
+                if (!File.Exists(Path.Combine(MonthlyPayrollFilePath, reportFileName)))
                 {
                     // This changes the current directory for the whole process, not just for this
                     // call. The relative file name opened next resolves against it.
                     Directory.SetCurrentDirectory(MonthlyPayrollFilePath);
-                    // Path.Combine with a single element returns it unchanged. AppendText creates
-                    // the file, or appends to the end of it if it already exists.
-                    streamWriter = File.AppendText(Path.Combine(new string[1]
-                    {
-            strFileName + "_" + str1 + ".xls"
-                    }));
+                    // AppendText creates the file, or appends to the end of it if it already exists.
+                    streamWriter = File.AppendText(reportFileName);
                     // If any leave type row exists, the first five rows become the last five
                     // headings; a heading without its row stays empty, as all five do with zero
                     // rows. If the set has no tables, Tables[0] throws, and the catch below logs it.
                     if (leaveTypes.Tables[0].Rows.Count > 0)
                     {
-                        str3 = Convert.ToString(leaveTypes.Tables[0].Rows[0]["leavetype"]);
-                        str4 = leaveTypes.Tables[0].Rows.Count > 1 ? Convert.ToString(leaveTypes.Tables[0].Rows[1]["leavetype"]) : string.Empty;
-                        str5 = leaveTypes.Tables[0].Rows.Count > 2 ? Convert.ToString(leaveTypes.Tables[0].Rows[2]["leavetype"]) : string.Empty;
-                        str6 = leaveTypes.Tables[0].Rows.Count > 3 ? Convert.ToString(leaveTypes.Tables[0].Rows[3]["leavetype"]) : string.Empty;
-                        str7 = leaveTypes.Tables[0].Rows.Count > 4 ? Convert.ToString(leaveTypes.Tables[0].Rows[4]["leavetype"]) : string.Empty;
+                        leaveType1 = Convert.ToString(leaveTypes.Tables[0].Rows[0]["leavetype"]);
+                        leaveType2 = leaveTypes.Tables[0].Rows.Count > 1 ? Convert.ToString(leaveTypes.Tables[0].Rows[1]["leavetype"]) : string.Empty;
+                        leaveType3 = leaveTypes.Tables[0].Rows.Count > 2 ? Convert.ToString(leaveTypes.Tables[0].Rows[2]["leavetype"]) : string.Empty;
+                        leaveType4 = leaveTypes.Tables[0].Rows.Count > 3 ? Convert.ToString(leaveTypes.Tables[0].Rows[3]["leavetype"]) : string.Empty;
+                        leaveType5 = leaveTypes.Tables[0].Rows.Count > 4 ? Convert.ToString(leaveTypes.Tables[0].Rows[4]["leavetype"]) : string.Empty;
                     }
                     streamWriter.Write("");
                     // The ".xls" file is HTML using the Office namespace and mso styles, which
@@ -749,22 +745,22 @@ namespace SyncAttendanceDataService
                         streamWriter.Write("LOPCount\t");
                         streamWriter.Write("</td>");
                         streamWriter.Write("<td bgcolor='#00B0F0' style='text-align:left;vertical-align:middle;'>");
-                        streamWriter.Write(" " + str3 + " \t");
+                        streamWriter.Write(" " + leaveType1 + " \t");
                         streamWriter.Write("</td>");
                         streamWriter.Write("<td bgcolor='#00B0F0' style='text-align:left;vertical-align:middle;'>");
-                        streamWriter.Write(" " + str4 + "\t");
+                        streamWriter.Write(" " + leaveType2 + "\t");
                         streamWriter.Write("</td>");
                         streamWriter.Write("<td bgcolor='#00B0F0' style='text-align:left;vertical-align:middle;'>");
-                        streamWriter.Write(" " + str5 + "\t");
+                        streamWriter.Write(" " + leaveType3 + "\t");
                         streamWriter.Write("</td>");
                         streamWriter.Write("<td bgcolor='#00B0F0' style='text-align:left;vertical-align:middle;'>");
-                        streamWriter.Write(" " + str6 + "\t");
+                        streamWriter.Write(" " + leaveType4 + "\t");
                         streamWriter.Write("</td>");
                         streamWriter.Write("<td bgcolor='#00B0F0' style='text-align:left;vertical-align:middle;'>");
-                        streamWriter.Write(" " + str7 + "\t");
+                        streamWriter.Write(" " + leaveType5 + "\t");
                         streamWriter.Write("</td>");
                         streamWriter.Write("</tr>");
-                        int num = 1;
+                        int serialNumber = 1;
                         // This loop starts with the row the caller has just read, then reads on
                         // from the same reader the caller is looping over. Every row consumed here
                         // is gone when control returns, so the caller's next Read finds none left.
@@ -772,12 +768,12 @@ namespace SyncAttendanceDataService
                         {
                             streamWriter.Write("<tr height='25' style='height:19.50pt;'>");
                             streamWriter.Write("<td style='text-align:left;vertical-align:middle;'>");
-                            streamWriter.Write(Convert.ToString(num) + "\t");
+                            streamWriter.Write(Convert.ToString(serialNumber) + "\t");
                             streamWriter.Write("</td>");
                             // The serial number cell is followed by one cell per reader column.
                             // The detailed procedure must therefore return 31 columns to line up
                             // under the 32 headings and the title span.
-                            for (int i = 0; i < dt.FieldCount; ++i)
+                            for (int i = 0; i < dataReader.FieldCount; ++i)
                             {
                                 // From here on every Write is flushed, so rows written so far are
                                 // on disk even if a later read throws.
@@ -785,13 +781,13 @@ namespace SyncAttendanceDataService
                                 streamWriter.Write("<td style='text-align:left;vertical-align:middle;'>");
                                 // ToString turns DBNull into an empty cell. The trailing tab stays
                                 // inside the cell text.
-                                streamWriter.Write(dt[i].ToString() + "\t");
+                                streamWriter.Write(dataReader[i].ToString() + "\t");
                                 streamWriter.Write("</td>");
                             }
-                            ++num;
+                            ++serialNumber;
                             streamWriter.Write("</tr>");
                         }
-                        while (dt.Read());
+                        while (dataReader.Read());
                         streamWriter.Write("</body></html>");
                     }
                     else if (strFileName == "Monthly Attendance")
@@ -843,26 +839,26 @@ namespace SyncAttendanceDataService
                         streamWriter.Write("Second Session\t");
                         streamWriter.Write("</td>");
                         streamWriter.Write("</tr>");
-                        int num = 1;
+                        int serialNumber = 1;
                         do
                         {
                             streamWriter.Write("<tr height='25' style='height:19.50pt;'>");
                             streamWriter.Write("<td style='text-align:left;vertical-align:middle;'>");
-                            streamWriter.Write(Convert.ToString(num) + "\t");
+                            streamWriter.Write(Convert.ToString(serialNumber) + "\t");
                             streamWriter.Write("</td>");
                             // Likewise, the monthly procedure must return 12 columns to sit under
                             // the 13 headings written above.
-                            for (int i = 0; i < dt.FieldCount; ++i)
+                            for (int i = 0; i < dataReader.FieldCount; ++i)
                             {
                                 streamWriter.AutoFlush = true;
                                 streamWriter.Write("<td style='text-align:left;vertical-align:middle;'>");
-                                streamWriter.Write(dt[i].ToString() + "\t");
+                                streamWriter.Write(dataReader[i].ToString() + "\t");
                                 streamWriter.Write("</td>");
                             }
-                            ++num;
+                            ++serialNumber;
                             streamWriter.Write("</tr>");
                         }
-                        while (dt.Read());
+                        while (dataReader.Read());
                         streamWriter.Write("</body></html>");
                     }
                     // The writer is closed before the report is recorded, so the file is complete
@@ -870,7 +866,7 @@ namespace SyncAttendanceDataService
                     streamWriter.Close();
                     // The date is DateTime.Now formatted in the current culture. The stored path
                     // joins the folder and the file name with a backslash.
-                    this.UpdatePayrollReport(DateTime.Now.ToString(), strFileName, MonthlyPayrollFilePath + "\\" + str2);
+                    this.UpdatePayrollReport(DateTime.Now.ToString(), strFileName, MonthlyPayrollFilePath + "\\" + reportFileName);
                 }
             }
             catch (Exception ex)
