@@ -87,7 +87,7 @@ namespace SyncAttendanceDataService
 
         public string CheckDuplicateinEmployeeMaster(string employeenumber)
         {
-            string str = string.Empty;
+            string result = string.Empty;
             try
             {
                 using (SqlConnection connection = new SqlConnection(this.constr))
@@ -103,7 +103,7 @@ namespace SyncAttendanceDataService
                         // string. If there is no row, ExecuteScalar returns null, ToString throws,
                         // and the catch logs it. In all these cases, and on any database error,
                         // the caller gets an empty string and cannot tell them apart.
-                        str = command.ExecuteScalar().ToString();
+                        result = command.ExecuteScalar().ToString();
                         connection.Close();
                     }
                 }
@@ -112,7 +112,7 @@ namespace SyncAttendanceDataService
             {
                 this.InsertErrorsIntoDatabase("CheckDuplicateinEmployeeMaster", " Error : " + employeenumber + " " + ex.Message);
             }
-            return str;
+            return result;
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace SyncAttendanceDataService
         /// </summary>
         public string CheckDuplicateOndutyRecord(string employeenumber, string From, string To)
         {
-            string str = string.Empty;
+            string result = string.Empty;
             try
             {
                 using (SqlConnection connection = new SqlConnection(this.constr))
@@ -268,7 +268,7 @@ namespace SyncAttendanceDataService
                         connection.Open();
                         // As with the employee check, an empty string covers a NULL result, no
                         // row, and any failure.
-                        str = command.ExecuteScalar().ToString();
+                        result = command.ExecuteScalar().ToString();
                         connection.Close();
                     }
                 }
@@ -277,7 +277,7 @@ namespace SyncAttendanceDataService
             {
                 this.InsertErrorsIntoDatabase("CheckDuplicateOndutyRecord", " Error : " + employeenumber + "-" + ex.Message);
             }
-            return str;
+            return result;
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace SyncAttendanceDataService
           string To,
           string status)
         {
-            string str = string.Empty;
+            string result = string.Empty;
             try
             {
                 using (SqlConnection connection = new SqlConnection(this.constr))
@@ -306,7 +306,7 @@ namespace SyncAttendanceDataService
                         connection.Open();
                         // As with the employee check, an empty string covers a NULL result, no
                         // row, and any failure.
-                        str = command.ExecuteScalar().ToString();
+                        result = command.ExecuteScalar().ToString();
                         connection.Close();
                     }
                 }
@@ -315,7 +315,7 @@ namespace SyncAttendanceDataService
             {
                 this.InsertErrorsIntoDatabase("CheckDuplicateLeaveRecord", " Error : " + employeenumber + "-" + ex.Message);
             }
-            return str;
+            return result;
         }
 
         /// <summary>
@@ -327,7 +327,7 @@ namespace SyncAttendanceDataService
           DateTime creationtime,
           DateTime modificationtime)
         {
-            string str = string.Empty;
+            string result = string.Empty;
             try
             {
                 using (SqlConnection connection = new SqlConnection(this.constr))
@@ -343,7 +343,7 @@ namespace SyncAttendanceDataService
                         connection.Open();
                         // An empty string covers a NULL result, no row, and any failure, so a
                         // caller cannot read it as a definite answer about the file.
-                        str = command.ExecuteScalar().ToString();
+                        result = command.ExecuteScalar().ToString();
                         connection.Close();
                     }
                 }
@@ -352,7 +352,7 @@ namespace SyncAttendanceDataService
             {
                 this.InsertErrorsIntoDatabase("CheckFileUpdatedorNot", PathwithFileName + " Error : " + ex.Message);
             }
-            return str;
+            return result;
         }
 
         /// <summary>
