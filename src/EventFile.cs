@@ -376,7 +376,6 @@ namespace SyncAttendanceDataService
           int EmpAutoID,
           string FolderPath)
         {
-            DataSet dataSet = new DataSet();
             try
             {
                 using (SqlConnection connection = new SqlConnection(this.constr))
@@ -448,7 +447,6 @@ namespace SyncAttendanceDataService
           long EmpAutoID,
           string FolderPath)
         {
-            DataSet dataSet = new DataSet();
             try
             {
                 using (SqlConnection connection = new SqlConnection(this.constr))

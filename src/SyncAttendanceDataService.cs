@@ -251,8 +251,6 @@ namespace SyncAttendanceDataService
                                 }
                                 else
                                 {
-                                    string StrDirectoryName = Path.GetDirectoryName(filePathName);
-                                    string StrFileName = Path.GetFileName(filePathName);
                                     // This branch is reached when the folder is missing, empty, or
                                     // its first file is not a CSV. filePathName still holds the
                                     // configured folder here, so the log goes to
@@ -274,7 +272,7 @@ namespace SyncAttendanceDataService
                             }
                             catch (Exception ex)
                             {
-                                WriteErrorToEventLog("TCV2.9SyncAttendanceService", "Error: " + ex.Message.ToString());
+                                WriteErrorToEventLog("TCV2.9SyncAttendanceService", "Error: " + ex.Message);
                             }
 
                         }
@@ -310,7 +308,6 @@ namespace SyncAttendanceDataService
             {
                 if (Directory.Exists(filePath))
                 {
-                    int length = Directory.GetFiles(filePath).Length;
                    
                         string[] Filenames = Directory.GetFiles(filePath);
                         if (Filenames.Length != 0)
@@ -318,11 +315,10 @@ namespace SyncAttendanceDataService
 
                             // Only the first entry returned by Directory.GetFiles is examined. The
                             // extension test ignores case, so ".csv" and ".Csv" both match.
-                            if (Path.GetExtension(Convert.ToString(Filenames[0])).ToUpper() == ".CSV")
+                            if (Path.GetExtension(Filenames[0]).ToUpper() == ".CSV")
                             {
 
-                                filePathName = "";
-                                filePathName = Convert.ToString(Filenames[0]);
+                                filePathName = Filenames[0];
                                 // The creation and write times are kept in fields so that
                                 // UpdateLastEventofDataImport can record them after the import.
                                 fileCreatedTime = System.IO.File.GetCreationTime(filePathName);
@@ -518,7 +514,7 @@ namespace SyncAttendanceDataService
                         }
                         if (tempA[9] != null)
                         {
-                            dr[9] = Convert.ToString(tempA[9]);
+                            dr[9] = tempA[9];
                         }
                         else
                         {
@@ -1014,7 +1010,6 @@ namespace SyncAttendanceDataService
             try
             {
                 string sPostData = "";
-                string result = "";
                 string contentType = "application/json";
                 string method = "";
                 string data = "";
@@ -1042,7 +1037,6 @@ namespace SyncAttendanceDataService
                 dataStream.Close();
 
                 HttpWebResponse resp = (HttpWebResponse)webReq.GetResponse();
-                int StatusCode = (int)resp.StatusCode;
                 // The session is carried in the "bs-session-id" response header. Every later call
                 // sends it back in a request header of the same name.
                 string SessionID = resp.GetResponseHeader("bs-session-id");
@@ -1067,10 +1061,8 @@ namespace SyncAttendanceDataService
         public DataTable GetEmployeeBlocking(string PolicyType, int ShiftID, int isNightShift)
         {
 
-            DataTable dt = new DataTable();
             try
             {
-                string tag = string.Empty;
 
                 OleDbParameter Param_PolicyType = new OleDbParameter("@PolicyType", PolicyType);
                 OleDbParameter Param_ShiftID = new OleDbParameter("@ShiftID", ShiftID);
@@ -1107,7 +1099,6 @@ namespace SyncAttendanceDataService
                     sPostData = "{ \"User\": { \"disabled\": \"true\" }}";
                 }
                 string data = sPostData;
-                string sURL;
                 ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
                 ServicePointManager.Expect100Continue = true;
@@ -1120,7 +1111,7 @@ namespace SyncAttendanceDataService
                     for (int i = 0; i < strarray.Length; i++)
                     {
 
-                        HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(APIURL + "users/" + strarray[i].ToString());
+                        HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(APIURL + "users/" + strarray[i]);
                         webReq.ContentType = contentType;
                         webReq.Headers.Add("bs-session-id", SessionID);
                         method = "PUT";
@@ -1139,7 +1130,6 @@ namespace SyncAttendanceDataService
                             HttpWebResponse resp = (HttpWebResponse)webReq.GetResponse();
 
 
-                            int StatusCode = (int)resp.StatusCode;
 
                             // The response body is read to the end before it is closed.
                             StreamReader sr = new StreamReader(resp.GetResponseStream());
@@ -1195,9 +1185,8 @@ namespace SyncAttendanceDataService
                 dataStream.Write(dataBytes, 0, dataBytes.Length);
                 dataStream.Close();
 
-                HttpWebResponse resp = (HttpWebResponse)webReq.GetResponse();
+                webReq.GetResponse();
 
-                int StatusCode = (int)resp.StatusCode;
                 webReq.Abort();
             }
             catch (Exception ex)
@@ -1214,10 +1203,8 @@ namespace SyncAttendanceDataService
         /// <returns></returns>
         public DataTable GetAPIDetails(int isMainAPI)
         {
-            DataTable dt = new DataTable();
             try
             {
-                string tag = string.Empty;
                 // isMainAPI is sent as text: "1" returns the main server, and 0 returns the
                 // servers that new users are copied to.
                 OleDbParameter Param_tag = new OleDbParameter("@tag", 'S');
@@ -1280,10 +1267,8 @@ namespace SyncAttendanceDataService
         public void BlockingEmployee(string tag, string Employeedetails)
         {
 
-            DataTable dt = new DataTable();
             try
             {
-                string strErrorMsg = string.Empty;
 
                 OleDbParameter Param_tag = new OleDbParameter("@tag", tag);
                 OleDbParameter Param_TableXML = new OleDbParameter("@TableXML", Employeedetails);
@@ -1305,10 +1290,8 @@ namespace SyncAttendanceDataService
         public DataTable GetShiftDetailsForBlocking(string PolicyType)
         {
 
-            DataTable dt = new DataTable();
             try
             {
-                string tag = string.Empty;
 
                 OleDbParameter Param_PolicyType = new OleDbParameter("@flag", PolicyType);
 
@@ -1371,12 +1354,8 @@ namespace SyncAttendanceDataService
                     SessionID = GetSessionID(UserName, Password, URL);
                     if (SessionID == "error")
                         return SessionID;
-                    string sPostData = "";
-                    string result = "";
                     string contentType = "application/json";
                     string method = "";
-                    string data = "";
-                    data = sPostData;
                     ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
                     ServicePointManager.Expect100Continue = true;
@@ -1389,7 +1368,6 @@ namespace SyncAttendanceDataService
                     method = "GET";
                     webReq.Method = method;
                     webReq.KeepAlive = false;
-                    byte[] dataBytes = System.Text.Encoding.UTF8.GetBytes(data);
                    
                     
                     string strLogDetails = new StreamReader(((HttpWebResponse)webReq.GetResponse()).GetResponseStream()).ReadToEnd();
@@ -1551,10 +1529,8 @@ namespace SyncAttendanceDataService
         {
 
 
-            DataTable dt = new DataTable();
             try
             {
-                string tag = string.Empty;
                 OleDbParameter Param_Emp_FirstName = new OleDbParameter("@Emp_FirstName", Emp_FirstName);
                 OleDbParameter Param_Emp_MiddleName = new OleDbParameter("@Emp_MiddleName", string.Empty);
                 OleDbParameter Param_Emp_LastName = new OleDbParameter("@Emp_LastName ", string.Empty);
@@ -1635,10 +1611,8 @@ namespace SyncAttendanceDataService
 
         public DataTable GetImportDataLevel()
         {
-            DataTable dt = new DataTable();
             try
             {
-                string tag = string.Empty;
 
                 OleDbParameter[] objParam = { };
                 return objDatafunction.SelectDatas(objParam, "Proc_TA_ImportDataLevel");
@@ -1655,10 +1629,8 @@ namespace SyncAttendanceDataService
         /// </summary>
         public void EmployeeLogUpdate(string LogID)
         {
-            DataTable dt = new DataTable();
             try
             {
-                string tag = string.Empty;
 
 
                 OleDbParameter Param_LogID = new OleDbParameter("@LogID", LogID);
@@ -1677,7 +1649,6 @@ namespace SyncAttendanceDataService
         /// </summary>
         public void InsertMasterDataLevelsParent()
         {
-            DataTable dt = new DataTable();
             try
             {
                 OleDbParameter[] objParam = { };
@@ -1746,10 +1717,8 @@ namespace SyncAttendanceDataService
         /// </summary>
         public DataTable GetAllEmployeeData()
         {
-            DataTable dt = new DataTable();
             try
             {
-                string tag = string.Empty;
 
                 OleDbParameter[] objParam = { };
                 return objDatafunction.SelectDatas(objParam, "Proc_TA_AllActiveEmployees");
