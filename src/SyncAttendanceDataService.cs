@@ -1395,8 +1395,8 @@ namespace SyncAttendanceDataService
                     // configuration is found.
                     if ((DSet.Tables.Contains("rows") && dtImportDataLevel.Rows.Count > 0))
                     {
-                        DataTable dtAttValue = new DataTable();
-                        dtAttValue = GetAllEmployeeData();
+                        DataTable dtAllEmployees = new DataTable();
+                        dtAllEmployees = GetAllEmployeeData();
                         string strLevelName = "", strDesignation = "", strLogID = "";
                         int intRow_Id = 0;
                         strLevelName = Convert.ToString(dtImportDataLevel.Rows[0]["LevelName"]);
@@ -1464,15 +1464,15 @@ namespace SyncAttendanceDataService
 
                                 // Single quotes are doubled for the RowFilter literal. For
                                 // example, O'Neil becomes 'O''Neil'.
-                                dtAttValue.DefaultView.RowFilter = "Employee_Code_Id='" + strEmployeeId.Replace("'", "''") + "'";
-                                if (dtAttValue.DefaultView.Count > 0)
+                                dtAllEmployees.DefaultView.RowFilter = "Employee_Code_Id='" + strEmployeeId.Replace("'", "''") + "'";
+                                if (dtAllEmployees.DefaultView.Count > 0)
                                 {
                                     EmployeeErrorLogs(strEmployeeId, "Employee Code already exists in Timecheck.");
                                 }
                                 else
                                 {
-                                    DataTable dtMainAPI = new DataTable();
-                                    dtMainAPI = GetAPIDetails(0);
+                                    DataTable dtSecondaryAPI = new DataTable();
+                                    dtSecondaryAPI = GetAPIDetails(0);
 
                                     // Argument order maps onto the procedure's levels. Level1 gets
                                     // the configured LevelName, Level2 gets the company custom
@@ -1484,7 +1484,7 @@ namespace SyncAttendanceDataService
                                     // Each secondary server gets the new user through its own
                                     // login, made inside CreateUser. A refusal is logged for the
                                     // employee.
-                                    foreach (DataRow dr in dtMainAPI.Rows)
+                                    foreach (DataRow dr in dtSecondaryAPI.Rows)
                                     {
                                         string strCreateUser = CreateUser(strUSER_NAME, strEmail, strPhone, strEmployeeId, sDateTime, strrelieveDate, Convert.ToString(dr["APIURL"]), Convert.ToString(dr["BiostarUsername"]), Convert.ToString(dr["BiostarPassword"]));
                                         if (strCreateUser != "Success")
