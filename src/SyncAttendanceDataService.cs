@@ -663,7 +663,7 @@ namespace SyncAttendanceDataService
         /// 7 Day Consecutive of Absent
         /// </summary>
 
-        public void Blocking7DayAbsent(bool Isblocking)
+        public void Blocking7DayAbsent(bool IsActive)
         {
             try
             {
@@ -686,7 +686,7 @@ namespace SyncAttendanceDataService
                                 // the first row's EmployeeCode is blank.
                                 if (Convert.ToString(dtEmployee.Rows[0]["EmployeeCode"]) != "")
                                 {
-                                    CommonCoding(dtAPIDetails, dtEmployee, "7A", Isblocking);
+                                    CommonCoding(dtAPIDetails, dtEmployee, "7A", IsActive);
                                 }
                             }
                         }
@@ -704,7 +704,7 @@ namespace SyncAttendanceDataService
         /// <summary>
         /// 7 Day Consecutive of Present
         /// </summary>
-        public void Blocking7dayPresent(bool IsBlocking)
+        public void Blocking7dayPresent(bool IsActive)
         {
             try
             {
@@ -721,7 +721,7 @@ namespace SyncAttendanceDataService
                         {
                             if (dtEmployee.Rows.Count > 0)
                             {
-                                CommonCoding(dtAPIDetails, dtEmployee, "7P", IsBlocking);
+                                CommonCoding(dtAPIDetails, dtEmployee, "7P", IsActive);
                             }
                         }
                     }
@@ -735,7 +735,7 @@ namespace SyncAttendanceDataService
         /// <summary>
         /// Weekly OFF Working Hours
         /// </summary>
-        public void BlockingWeeklyOFWorkingHours(bool IsBlocking)
+        public void BlockingWeeklyOFWorkingHours(bool IsActive)
         {
             try
             {
@@ -752,7 +752,7 @@ namespace SyncAttendanceDataService
                         {
                             if (dtEmployee.Rows.Count > 0)
                             {
-                                CommonCoding(dtAPIDetails, dtEmployee, "WWHB", IsBlocking);
+                                CommonCoding(dtAPIDetails, dtEmployee, "WWHB", IsActive);
                             }
                         }
                     }
@@ -767,7 +767,7 @@ namespace SyncAttendanceDataService
         /// <summary>
         /// Quarterly Overtime
         /// </summary>
-        public void BlockingQuarterlyOvertime(bool IsBlocking)
+        public void BlockingQuarterlyOvertime(bool IsActive)
         {
             try
             {
@@ -784,7 +784,7 @@ namespace SyncAttendanceDataService
                         {
                             if (dtEmployee.Rows.Count > 0)
                             {
-                                CommonCoding(dtAPIDetails, dtEmployee, "QOTB", IsBlocking);
+                                CommonCoding(dtAPIDetails, dtEmployee, "QOTB", IsActive);
                             }
                         }
                     }
@@ -799,8 +799,8 @@ namespace SyncAttendanceDataService
         /// <summary>
         /// Blocking Daily exceeding hours
         /// </summary>
-        /// <param name="IsBlocking"></param>
-        public void BlockingDailyExceedHours(bool IsBlocking)
+        /// <param name="IsActive"></param>
+        public void BlockingDailyExceedHours(bool IsActive)
         {
             try
             {
@@ -831,7 +831,7 @@ namespace SyncAttendanceDataService
                             {
                                 if (dtEmployee.Rows.Count > 0)
                                 {
-                                    CommonCoding(dtAPIDetails, dtEmployee, "DHEXB", IsBlocking);
+                                    CommonCoding(dtAPIDetails, dtEmployee, "DHEXB", IsActive);
                                 }
                             }
                         }
@@ -848,9 +848,9 @@ namespace SyncAttendanceDataService
 
         /// <summary>
         /// This is the unblocking counterpart of BlockingDailyExceedHours. It works on the shifts
-        /// returned for flag "UB", and IsBlocking true here re-enables the users.
+        /// returned for flag "UB", and IsActive true here re-enables the users.
         /// </summary>
-        public void UnBlockingDailyExceedHours(bool IsBlocking)
+        public void UnBlockingDailyExceedHours(bool IsActive)
         {
             try
             {
@@ -875,7 +875,7 @@ namespace SyncAttendanceDataService
                             {
                                 if (dtEmployee.Rows.Count > 0)
                                 {
-                                    CommonCoding(dtAPIDetails, dtEmployee, "DHEXUB", IsBlocking);
+                                    CommonCoding(dtAPIDetails, dtEmployee, "DHEXUB", IsActive);
                                 }
                             }
                         }
@@ -890,7 +890,7 @@ namespace SyncAttendanceDataService
             }
         }
 
-        public void UnBlockingWeeklyWorkHours(bool IsBlocking)
+        public void UnBlockingWeeklyWorkHours(bool IsActive)
         {
             try
             {
@@ -907,7 +907,7 @@ namespace SyncAttendanceDataService
                         {
                             if (dtEmployee.Rows.Count > 0)
                             {
-                                CommonCoding(dtAPIDetails, dtEmployee, "WWHUB", IsBlocking);
+                                CommonCoding(dtAPIDetails, dtEmployee, "WWHUB", IsActive);
                             }
                         }
                     }
@@ -919,7 +919,7 @@ namespace SyncAttendanceDataService
             }
         }
 
-        public void UnBlocking7Daypresent(bool IsBlocking)
+        public void UnBlocking7Daypresent(bool IsActive)
         {
             try
             {
@@ -936,7 +936,7 @@ namespace SyncAttendanceDataService
                         {
                             if (dtEmployee.Rows.Count > 0)
                             {
-                                CommonCoding(dtAPIDetails, dtEmployee, "UB7P", IsBlocking);
+                                CommonCoding(dtAPIDetails, dtEmployee, "UB7P", IsActive);
                             }
                         }
 
@@ -949,7 +949,7 @@ namespace SyncAttendanceDataService
             }
         }
 
-        private void CommonCoding(DataTable dtAPIdetails, DataTable dtEmployee, string processType, bool IsBlocking)
+        private void CommonCoding(DataTable dtAPIdetails, DataTable dtEmployee, string processType, bool IsActive)
         {
             string URL, UserName;
             string Password = "";
@@ -973,7 +973,7 @@ namespace SyncAttendanceDataService
                         if (Convert.ToString(dtEmployee.Rows[i]["EmployeeCode"]) != "")
                         {
                             // A row whose PUT the server refused is left out of the saved batch.
-                            if (ActiveorInActiveUsers(URL, SessionID, Convert.ToString(dtEmployee.Rows[i]["EmployeeCode"]), IsBlocking) != "Success")
+                            if (ActiveorInActiveUsers(URL, SessionID, Convert.ToString(dtEmployee.Rows[i]["EmployeeCode"]), IsActive) != "Success")
                             {
                                 dtEmployee.Rows[i].Delete();
                             }
