@@ -37,8 +37,9 @@ namespace SyncAttendanceDataService
         public SyncAttendanceDataService()
         {
             InitializeComponent();
-            // A missing key gives "" through Convert.ToString and falls back to the default. A
-            // non-numeric value throws here and stops the service from being constructed.
+            // An empty value falls back to the default. A missing key gives null, which
+            // Convert.ToInt64 reads as 0, and the timer below refuses an interval of 0; a
+            // non-numeric value throws here. Either stops the service from being constructed.
             if (Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["TimerInterval"]) != string.Empty)
             {
                 gintTimerInterval = Convert.ToInt64(Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["TimerInterval"]));
