@@ -1371,7 +1371,7 @@ namespace SyncAttendanceDataService
                     webReq.KeepAlive = false;
                    
                     
-                    string strLogDetails = new StreamReader(((HttpWebResponse)webReq.GetResponse()).GetResponseStream()).ReadToEnd();
+                    string strLogDetails = new StreamReader(webReq.GetResponse().GetResponseStream()).ReadToEnd();
                     webReq.Abort();
 
                     // DeserializeXmlNode needs a single root property. Wrapping the response under
