@@ -600,12 +600,7 @@ namespace SyncAttendanceDataService
                         if (System.IO.File.Exists(StrDirectoryName + "\\Completed\\" + StrFileName))
                         {
                             Random rnd = new Random();
-                            string StrFileImage = "";
-                            string[] strFileNameArray = StrFileName.Split('.');
-                            if (strFileNameArray.Length > 0)
-                            {
-                                StrFileImage = Path.GetFileNameWithoutExtension(StrFileName) + "_" + rnd.Next(1000) + Path.GetExtension(StrFileName);
-                            }
+                            string StrFileImage = Path.GetFileNameWithoutExtension(StrFileName) + "_" + rnd.Next(1000) + Path.GetExtension(StrFileName);
                             File.Move(filePathName, StrDirectoryName + "\\Completed\\" + StrFileImage);
                         }
                         else
